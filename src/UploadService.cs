@@ -172,7 +172,7 @@ public class UploadService : System.Web.Services.WebService {
             objCommon.DebugLog("Completed Uploading WPT_SiteSettings");
 
             objCommon.DebugLog("Deleting the old node/repeater/nodemonitor data");
-            intRowCount = objDBComponent.DeleteOldData(objUploadInputClass.SiteID);
+            intRowCount = objDBComponent.DeleteOldData2(objUploadInputClass.SiteID);
             objCommon.DebugLog(intRowCount.ToString() + " Rows deleted from node/repeater/nodemonitor");
 
             objCommon.DebugLog("Start Uploading WPT_Nodes");
