@@ -75,26 +75,33 @@ class Session
 
     public void Serve(TcpClient client)
     {
-        using (client)
+        try
         {
-            stream = client.GetStream();
-            byte type;
-            byte[] message;
-            while ((message = Receive(out type)) != null)
+            using (client)
             {
-                lock (db)
+                stream = client.GetStream();
+                byte type;
+                byte[] message;
+                while ((message = Receive(out type)) != null)
                 {
-                    try
+                    lock (db)
                     {
-                        Handle(type, new BinaryReader(new MemoryStream(message), Encoding.Unicode));
+                        try
+                        {
+                            Handle(type, new BinaryReader(new MemoryStream(message), Encoding.Unicode));
+                        }
+                        catch (Exception ex)
+                        {
+                            WriteError(ex.Message);
+                        }
                     }
-                    catch (Exception ex)
-                    {
-                        WriteError(ex.Message);
-                    }
+                    Send(0x04);
                 }
-                Send(0x04);
             }
+        }
+        catch (IOException)
+        {
+            // the client has gone
         }
     }
 
@@ -178,9 +185,7 @@ class Session
                 {
                     string name = new string(r.ReadChars(r.ReadByte()));
                     r.ReadByte();
-                    int maxLength;
-                    byte valueType = ReadTypeInfo(r, out maxLength);
-                    parameters.Add(new KeyValuePair<string, object>(name, ReadValue(r, valueType)));
+                    parameters.Add(new KeyValuePair<string, object>(name, ReadValue(r, ReadTypeInfo(r))));
                 }
                 if (procedure == "sp_executesql")
                 {
@@ -460,8 +465,7 @@ class Session
         for (int i = 0; i < columns; i++)
         {
             r.ReadBytes(6);
-            int maxLength;
-            types[i] = ReadTypeInfo(r, out maxLength);
+            types[i] = ReadTypeInfo(r);
             names[i] = "@" + new string(r.ReadChars(r.ReadByte()));
         }
         string insert = "INSERT INTO " + Unqualified(bulkTable) + " (" + string.Join(", ", names.Select(n => "[" + n.Substring(1) + "]")) + ") VALUES (" + string.Join(", ", names) + ")";
@@ -481,18 +485,11 @@ class Session
         Done(Count, 0xF0, rows);
     }
 
-    static byte ReadTypeInfo(BinaryReader r, out int maxLength)
+    // Reads a TYPE_INFO: the type, then its maximum length and, for NVARCHAR, its collation.
+    static byte ReadTypeInfo(BinaryReader r)
     {
         byte type = r.ReadByte();
-        if (type == NVarChar)
-        {
-            maxLength = r.ReadUInt16();
-            r.ReadBytes(5);
-        }
-        else
-        {
-            maxLength = r.ReadByte();
-        }
+        r.ReadBytes(type == NVarChar ? 7 : 1);
         return type;
     }
 
