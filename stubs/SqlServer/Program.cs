@@ -218,11 +218,7 @@ class Session
         }
         else
         {
-            Dictionary<string, object> values = (parameters ?? new KeyValuePair<string, object>[0]).ToDictionary(p => p.Key, p => p.Value);
-            for (int position = 0; position < batch.Length;)
-            {
-                ExecuteNext(batch, ref position, true, values);
-            }
+            RunStatements(batch, (parameters ?? new KeyValuePair<string, object>[0]).ToDictionary(p => p.Key, p => p.Value));
         }
         if (rpc)
         {
@@ -231,6 +227,14 @@ class Session
         }
         doneToken = rpc ? (byte)0xFE : (byte)0xFD;
         Done(0, 0, 0);
+    }
+
+    void RunStatements(string text, Dictionary<string, object> values)
+    {
+        for (int position = 0; position < text.Length;)
+        {
+            ExecuteNext(text, ref position, true, values);
+        }
     }
 
     void ExecuteNext(string batch, ref int position, bool run, Dictionary<string, object> values)
@@ -346,11 +350,7 @@ class Session
             {
                 throw new Exception("Could not find stored procedure '" + name + "'.");
             }
-            string text = (string)body;
-            for (int position = 0; position < text.Length;)
-            {
-                ExecuteNext(text, ref position, true, values);
-            }
+            RunStatements((string)body, values);
             return;
         }
         else if (!statement.StartsWith("SET", StringComparison.OrdinalIgnoreCase))
@@ -425,15 +425,16 @@ class Session
             for (int i = 0; i < reader.FieldCount; i++)
             {
                 TypeCode code = Type.GetTypeCode(reader.GetFieldType(i));
+                bool smallInteger = code == TypeCode.Int32 || code == TypeCode.Int16 || code == TypeCode.Byte || code == TypeCode.Boolean;
                 types[i] = code == TypeCode.DateTime ? DateTimeN : code == TypeCode.Double || code == TypeCode.Single || code == TypeCode.Decimal ? FltN
-                    : code == TypeCode.Int64 || code == TypeCode.Int32 || code == TypeCode.Int16 || code == TypeCode.Byte || code == TypeCode.Boolean ? IntN : NVarChar;
-                lengths[i] = types[i] == NVarChar ? 8000 : code == TypeCode.Int32 || code == TypeCode.Int16 || code == TypeCode.Byte || code == TypeCode.Boolean ? 4 : 8;
+                    : smallInteger || code == TypeCode.Int64 ? IntN : NVarChar;
+                lengths[i] = types[i] == NVarChar ? 8000 : smallInteger ? 4 : 8;
                 w.Write(0);
                 w.Write((ushort)1);
                 w.Write(types[i]);
                 if (types[i] == NVarChar)
                 {
-                    w.Write((ushort)8000);
+                    w.Write((ushort)lengths[i]);
                     w.Write(Collation);
                 }
                 else
