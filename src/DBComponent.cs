@@ -52,7 +52,7 @@ public class DBComponent
     public DataTable GetWPTNodeData()
     {
         Database db = DatabaseFactory.CreateDatabase();
-        string strSQLString = "SELECT TOP 50 ROW_NUMBER() OVER(ORDER BY CreatedTime DESC) as 'NodeID',SetTemp,AmbientTemp,Pressure,BatteryStatus,OverrideFlag,getdate() as 'CreatedTime' from WPT_FwdChannelData Order By CreatedTime DESC";
+        string strSQLString = "SELECT TOP 50 ROW_NUMBER() OVER(ORDER BY CreatedTime DESC) as 'NodeID',SetTemp,AmbientTemp,Pressure,BatteryStatus,OverrideFlag,CreatedTime from WPT_FwdChannelData Order By CreatedTime DESC";
         DbCommand objDbCommand = db.GetSqlStringCommand(strSQLString);
         DataSet ds = null;
         ds = db.ExecuteDataSet(objDbCommand);
@@ -62,20 +62,22 @@ public class DBComponent
     {
         DataSet dsWPTFWdData = GetWPTFwdChannelData();
         Database db = DatabaseFactory.CreateDatabase();
-        SqlBulkCopy objBulkCopy= new SqlBulkCopy(this.connectionString);
-        objBulkCopy.DestinationTableName = "WPT_Test";
-        objBulkCopy.WriteToServer(dtFwdChanneldata);
-        
+        using (SqlBulkCopy objBulkCopy= new SqlBulkCopy(this.connectionString))
+        {
+            objBulkCopy.DestinationTableName = "WPT_Test";
+            objBulkCopy.WriteToServer(dtFwdChanneldata);
+        }
        
         return true;
     }
     public bool BulkUpload(DataTable dtInput,string strTableName)
     {
-        SqlBulkCopy objBulkCopy = new SqlBulkCopy(this.connectionString);
-        objCommon.DebugLog("Entered in Bulkupload.");
-        objBulkCopy.DestinationTableName = strTableName;
-        objBulkCopy.WriteToServer(dtInput);
-       
+        using (SqlBulkCopy objBulkCopy = new SqlBulkCopy(this.connectionString))
+        {
+            objCommon.DebugLog("Entered in Bulkupload.");
+            objBulkCopy.DestinationTableName = strTableName;
+            objBulkCopy.WriteToServer(dtInput);
+        }
         return true;
     }
     public bool IsSiteExist(int SiteID)

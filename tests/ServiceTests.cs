@@ -227,12 +227,13 @@ public class ServiceTests
     public void GetAllNodeDataAnswersTheLatestReadingsNumbered()
     {
         AssertUploaded(upload.UploadData(Site(601, "Centre", 6011, 21, 1)));
-        int readings = Query("SELECT OrginatorId FROM WPT_FwdChannelData").Rows.Count;
+        DataTable latest = Query("SELECT TOP 50 CreatedTime FROM WPT_FwdChannelData ORDER BY CreatedTime DESC");
 
         OutputClass result = service.GetAllNodeData();
 
         Assert.Equal("", result.ErrorMessage);
-        Assert.Equal(Enumerable.Range(1, Math.Min(50, readings)), result.Data.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["NodeID"])).OrderBy(n => n));
+        Assert.Equal(Enumerable.Range(1, latest.Rows.Count), result.Data.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["NodeID"])).OrderBy(n => n));
+        Assert.Equal(latest.Rows.Cast<DataRow>().Select(r => r["CreatedTime"]), result.Data.Rows.Cast<DataRow>().Select(r => r["CreatedTime"]));
     }
 
     [Fact]
