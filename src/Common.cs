@@ -39,6 +39,6 @@ public class Common
     }
     public void FatalLog(string Message, Exception ex)
     {
-        LogUtility.LogException(LogPrefix, Message, LogUtility.LogLevel.Fatal, ex, (HttpContext)null);
+        LogUtility.LogException(LogPrefix, Message, LogUtility.LogLevel.Fatal, ex, null);
     }
 }
